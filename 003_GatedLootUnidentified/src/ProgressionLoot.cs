@@ -191,6 +191,22 @@ namespace GatedLootUnidentified
             }
             return false;
         }
+        /// <summary>
+        /// Rolls one item of the given rarity from everything the creature's own tables can reach,
+        /// each candidate weighted by its reach probability, through EpicLoot's own roll with the
+        /// rarity and equipment type forced; with no candidate nothing is added.
+        /// </summary>
+        private static void AddEquipment(List<LootTable> lootTables, int level, string objectName, Vector3 dropPoint, object output, ItemRarity rarity)
+        {
+            var candidates = new List<LootDrop>();
+            foreach (LootTable table in lootTables) ExpandPool(table.Loot, null, false, 1.0, candidates, new HashSet<string>(), rarity);
+            if (candidates.Count == 0) return;
+            // One drop, picked among the candidates by their weights.
+            var pool = new List<LootTable> { new LootTable { Drops = new[] { new[] { 1f, 1f } }, Loot = candidates.ToArray() } };
+            forced = rarity;
+            try { Method("RollLootTableInternal", typeof(IEnumerable<LootTable>), typeof(int), typeof(string), typeof(Vector3), OutputType, typeof(bool)).Invoke(null, new object[] { pool, level, objectName, dropPoint, output, false }); }
+            finally { forced = null; }
+        }
         private sealed class Kill { internal string Prefab; internal int Stars; internal bool Processed; }
         /// <summary>
         /// Walks nested item sets and table references and collects every item that can be magic,
