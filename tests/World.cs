@@ -77,6 +77,13 @@ namespace Tests
             return made;
         }
 
+        protected GameObject Prefab(string name, params Type[] components)
+        {
+            GameObject prefab = Make(name, components);
+            prefab.SetActive(false);
+            return prefab;
+        }
+
         public void Dispose()
         {
             foreach (GameObject made in m_made)
