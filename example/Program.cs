@@ -36,6 +36,7 @@ namespace Example
             ChestClaim();
             Console.WriteLine("-- Set pieces: two prefabs share the helmet's name");
             Console.WriteLine("   TrollLeather: " + string.Join(", ", ItemDataExtensions.GetMundaneSetPieces("TrollLeather")));
+            MinimapLabel();
 
             var console = new GameObject("Console", typeof(Terminal)).GetComponent<Terminal>();
             string line;
@@ -117,6 +118,22 @@ namespace Example
                     + string.Join(", ", chest.GetInventory().GetAllItems().Select(item => item.m_shared.m_name + " x" + item.m_stack)));
                 Object.Destroy(chest.gameObject);
             }
+        }
+
+        private static void MinimapLabel()
+        {
+            Console.WriteLine("-- Minimap: a frame with the player at (12.6, 30.2, -4.4), one after a move, one without a player");
+            var minimap = new GameObject("Minimap", typeof(Minimap));
+            Player.m_localPlayer.transform.position = new Vector3(12.6f, 30.2f, -4.4f);
+            // The engine calls Update on the minimap once a frame.
+            minimap.SendMessage("Update");
+            Console.WriteLine("   label: " + MiniMap_Patch.PositionDisplay.text);
+            Player.m_localPlayer.transform.position = new Vector3(-250.4f, 41.7f, 1033.2f);
+            minimap.SendMessage("Update");
+            Console.WriteLine("   label: " + MiniMap_Patch.PositionDisplay.text);
+            Object.Destroy(Player.m_localPlayer.gameObject);
+            minimap.SendMessage("Update");
+            Console.WriteLine("   label active without a local player: " + MiniMap_Patch.PositionDisplay.gameObject.activeSelf);
         }
 
         private static void Chest(string name, Vector3 position, ItemDrop.ItemData item)
