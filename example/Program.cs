@@ -1,6 +1,7 @@
 // Does the loader's and the game's part: loads the five plug-ins as BepInEx does, plays each of
 // their jobs once in a small scene, then runs every line of standard input as a console command.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using AzuCraftyBoxes.Compatibility;
 using BepInEx.Bootstrap;
@@ -22,14 +23,18 @@ namespace Example
             Chainloader.LoadPlugin(typeof(AzuCraftyBoxes.AzuCraftyBoxesPlugin));
             Chainloader.LoadPlugin(typeof(MultiUserChest.MultiUserChestPlugin));
             Chainloader.LoadPlugin(typeof(EnchantTableChestFix.Plugin));
-            Chainloader.LoadPlugin(typeof(GatedLootUnidentified.Plugin));
+            var gatedLoot = Chainloader.LoadPlugin(typeof(GatedLootUnidentified.Plugin));
 
             var objectDB = new GameObject("ObjectDB", typeof(ObjectDB)).GetComponent<ObjectDB>();
             objectDB.m_items.AddRange(new[]
             {
                 Item("HelmetTroll", "$item_helmet_troll", ItemType.Helmet, "TrollLeather"),
                 Item("HelmetTrollRusty", "$item_helmet_troll", ItemType.Helmet, "TrollLeather"),
-                Item("ArmorTrollChest", "$item_chest_troll", ItemType.Chest, "TrollLeather")
+                Item("ArmorTrollChest", "$item_chest_troll", ItemType.Chest, "TrollLeather"),
+                Item("Resin", "$item_resin", ItemType.Material),
+                Item("AxeStone", "$item_axe_stone", ItemType.OneHandedWeapon),
+                Item("ShieldWood", "$item_shield_wood", ItemType.Shield),
+                Item("TrophyEikthyr", "$item_trophy_eikthyr", ItemType.Material)
             });
             TableDurability();
             TableRefund();
@@ -37,6 +42,36 @@ namespace Example
             Console.WriteLine("-- Set pieces: two prefabs share the helmet's name");
             Console.WriteLine("   TrollLeather: " + string.Join(", ", ItemDataExtensions.GetMundaneSetPieces("TrollLeather")));
             MinimapLabel();
+
+            Console.WriteLine("-- Kills: a two-star Greydwarf and the boss Eikthyr, in a world where Eikthyr fell twice");
+            gatedLoot.Config.Bind("ProgressionLoot", "Verbose", false, "").Value = true;
+            ZoneSystem world = new GameObject("ZoneSystem", typeof(ZoneSystem)).GetComponent<ZoneSystem>();
+            world.SetGlobalKey("defeated_eikthyr");
+            world.SetGlobalKey("anri_bosskills_eikthyr", "2");
+            LootRoller.ItemSets["GreydwarfGear"] = new LootItemSet
+            {
+                Loot = new[] { new LootDrop { Item = "ShieldWood" }, new LootDrop { Item = "HelmetTroll" } }
+            };
+            LootRoller.LootTables["Greydwarf"] = new List<LootTable>
+            {
+                new LootTable
+                {
+                    Drops = new[] { new[] { 3f, 1f } },
+                    Loot = new[] { new LootDrop { Item = "Resin", Weight = 2 }, new LootDrop { Item = "AxeStone" }, new LootDrop { Item = "GreydwarfGear" } }
+                }
+            };
+            // The boss's table also refers to the Greydwarf's.
+            LootRoller.LootTables["Eikthyr"] = new List<LootTable>
+            {
+                new LootTable
+                {
+                    Drops = new[] { new[] { 2f, 1f } },
+                    Loot = new[] { new LootDrop { Item = "TrophyEikthyr" }, new LootDrop { Item = "Greydwarf" } }
+                }
+            };
+            UnityEngine.Random.InitState(2);
+            Kill("Greydwarf", 3);
+            Kill("Eikthyr", 1);
 
             var console = new GameObject("Console", typeof(Terminal)).GetComponent<Terminal>();
             string line;
@@ -134,6 +169,15 @@ namespace Example
             Object.Destroy(Player.m_localPlayer.gameObject);
             minimap.SendMessage("Update");
             Console.WriteLine("   label active without a local player: " + MiniMap_Patch.PositionDisplay.gameObject.activeSelf);
+        }
+
+        private static void Kill(string prefab, int level)
+        {
+            var creature = new GameObject(prefab + "(Clone)", typeof(Character), typeof(CharacterDrop));
+            creature.GetComponent<Character>().m_level = level;
+            creature.GetComponent<CharacterDrop>().OnDeath();
+            PrintDrops();
+            Object.Destroy(creature);
         }
 
         private static void Chest(string name, Vector3 position, ItemDrop.ItemData item)

@@ -99,13 +99,13 @@ namespace Tests
             Assert.Equal(5, s_costDuringDrop);
         }
 
-        private ZNetView Chest(string name, float distance, int quality = 1)
+        private ZNetView Chest(string name, float distance, int quality = 1, string item = "$item_dustmagic")
         {
             GameObject chest = Make(name, typeof(ZNetView), typeof(Container));
             chest.transform.position = new Vector3(distance, 0, 0);
-            var dust = new ItemDrop.ItemData { m_stack = 10, m_quality = quality };
-            dust.m_shared.m_name = "$item_dustmagic";
-            chest.GetComponent<Container>().GetInventory().AddItem(dust);
+            var held = new ItemDrop.ItemData { m_stack = 10, m_quality = quality };
+            held.m_shared.m_name = item;
+            chest.GetComponent<Container>().GetInventory().AddItem(held);
             chest.GetComponent<ZNetView>().m_owner = 2;
             return chest.GetComponent<ZNetView>();
         }
@@ -114,14 +114,10 @@ namespace Tests
         public void ExactRemovalClaimsTheNearForeignChestsThatHoldTheItemBeforeTakingIt()
         {
             Player.m_localPlayer = Make("Player", typeof(Player)).GetComponent<Player>();
-            ZNetView near = Chest("near", 5f), far = Chest("far", 40f);
-            ZNetView empty = Chest("empty", 3f);
-            ItemDrop.ItemData dust = empty.GetComponent<Container>().GetInventory().GetAllItems()[0];
-            empty.GetComponent<Container>().GetInventory().RemoveItem(dust, 10);
-
-            EpicLootCompat.RemoveExactItem(dust, 3);
+            ZNetView near = Chest("near", 5f), far = Chest("far", 40f), other = Chest("other", 3f, 1, "$item_resin");
+            EpicLootCompat.RemoveExactItem(far.GetComponent<Container>().GetInventory().GetAllItems()[0], 3);
             Assert.True(near.IsOwner());
-            Assert.False(empty.IsOwner());
+            Assert.False(other.IsOwner());
             Assert.False(far.IsOwner());
             Assert.Equal(7, near.GetComponent<Container>().GetInventory().GetAllItems()[0].m_stack);
         }

@@ -79,10 +79,11 @@ namespace Tests
             var edited = new ConfigFile(path);
             var other = new Harmony("tests.edited");
             string log = Capture(() => ProgressionLoot.Apply(other, edited));
+            // Harmony unpatches by patch method, which takes the plug-in's own patches off too: both
+            // go, then the plug-in's come back once, with its own settings.
             other.UnpatchAll(other.Id);
-            // Points the settings back at the loaded plug-in's file.
-            ProgressionLoot.Apply(other, config);
-            other.UnpatchAll(other.Id);
+            new Harmony(Plugin.GUID).UnpatchAll(Plugin.GUID);
+            ProgressionLoot.Apply(new Harmony(Plugin.GUID), config);
             Assert.Equal("Epic:defeated_eikthyr:Eikthyr", edited.Bind("ProgressionLoot", "Unlocks", "", "").Value);
             Assert.DoesNotContain("migrated", log);
         }
