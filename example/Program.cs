@@ -69,6 +69,7 @@ namespace Example
                     Loot = new[] { new LootDrop { Item = "TrophyEikthyr" }, new LootDrop { Item = "Greydwarf" } }
                 }
             };
+            // A fixed seed makes every run roll the same drops.
             UnityEngine.Random.InitState(2);
             Kill("Greydwarf", 3);
             Kill("Eikthyr", 1);

@@ -105,6 +105,9 @@ namespace EpicLoot
             return spawned;
         }
 
+        /// <summary>
+        /// Level, name, drop point and bonus rolls don't change what this stand-in rolls.
+        /// </summary>
         private static void RollLootTableInternal(IEnumerable<LootTable> lootTables, int level, string objectName, Vector3 dropPoint, LootOutput output, bool allowBonusRolls)
         {
             foreach (LootTable table in lootTables)
