@@ -11,9 +11,9 @@ using UnityEngine;
 namespace EnchantTableChestFix
 {
     [BepInPlugin(GUID, NAME, VERSION)]
-    [BepInDependency("Azumatt.AzuCraftyBoxes", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.maxsch.valheim.MultiUserChest", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("randyknapp.mods.epicloot", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(AZU_GUID, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(MUC_GUID, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(EPICLOOT_GUID, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string GUID = "dordaren.enchanttablechestfix";
@@ -231,15 +231,14 @@ namespace EnchantTableChestFix
                     return true;
                 }
 
-                // An empty list stands in for the real cost, so no materials come back for this
-                // level, and the original GetUpgradeCost is skipped.
-                var cost = new List<EpicLoot_UnityLib.InventoryItemListElement>();
                 if (Verbose.Value)
                 {
                     Log.LogInfo(
                         $"Table refund: skipped free starting level {level} for {feature}.");
                 }
-                __result = cost;
+                // An empty list stands in for the real cost, so no materials come back for this
+                // level, and the original GetUpgradeCost is skipped.
+                __result = new List<EpicLoot_UnityLib.InventoryItemListElement>();
                 return false;
             }
             catch (Exception exception)
@@ -372,7 +371,7 @@ namespace EnchantTableChestFix
             });
         }
 
-        private static void ClaimChestsWhere(System.Func<Inventory, bool> holds)
+        private static void ClaimChestsWhere(Func<Inventory, bool> holds)
         {
             var player = Player.m_localPlayer;
             if (player == null)
