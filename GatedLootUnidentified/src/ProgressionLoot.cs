@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Configuration;
 using EpicLoot;
 using HarmonyLib;
@@ -223,7 +222,7 @@ namespace GatedLootUnidentified
                 if (original == null || string.IsNullOrEmpty(original.Item)) continue;
                 double weight = Math.Max(0f, scaleWeights ? LootScalingMath.ScaledWeight(original, scaling?.LootSteps ?? 0) : original.Weight);
                 if (weight <= 0) continue;
-                float[] raritySelection = new float[6];
+                float[] raritySelection = new float[Rarities.Length];
                 // Puts the whole rarity weight on the forced rarity, so ResolveRarityItem picks
                 // that rarity's replacement item.
                 raritySelection[(int)rarity] = 100;
