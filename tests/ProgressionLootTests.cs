@@ -27,7 +27,7 @@ namespace Tests
 
         private static LootTable Table(int drops, params LootDrop[] loot)
         {
-            return new LootTable { Drops = new[] { new[] { (float)drops, 1f } }, Loot = loot };
+            return new LootTable { Drops = new[] { new[] { drops, 1f } }, Loot = loot };
         }
 
         [Fact]

@@ -56,8 +56,8 @@ namespace Tests
         public void GatedLootBindsSettingsMigratesOnlyOldDefaultsAndPatchesSixMethods()
         {
             ConfigFile config = GatedLoot.Config;
-            Assert.Equal(Old("DefaultUnlocks"), config.Bind("ProgressionLoot", "Unlocks", "", "").Value);
-            Assert.Equal(Old("DefaultBossFloors"), config.Bind("ProgressionLoot", "BossFloors", "", "").Value);
+            Assert.Equal(Constant("DefaultUnlocks"), config.Bind("ProgressionLoot", "Unlocks", "", "").Value);
+            Assert.Equal(Constant("DefaultBossFloors"), config.Bind("ProgressionLoot", "BossFloors", "", "").Value);
             Assert.Equal(20, config.Bind("ProgressionLoot", "ApexStars", 0, "").Value);
             Assert.Contains("[Info:GatedLootUnidentified] ProgressionLoot: migrated default Unlocks", StartLog);
             Assert.Contains("[Info:GatedLootUnidentified] ProgressionLoot: migrated default BossFloors", StartLog);

@@ -33,7 +33,7 @@ namespace Tests
             }
             Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg"),
-                "[ProgressionLoot]\nUnlocks = " + Old("PreviousUnlocks") + "\nBossFloors = " + Old("PreviousBossFloors") + "\n");
+                "[ProgressionLoot]\nUnlocks = " + Constant("PreviousUnlocks") + "\nBossFloors = " + Constant("PreviousBossFloors") + "\n");
             StartLog = Capture(() =>
             {
                 Chainloader.LoadPlugin(typeof(EpicLoot.EpicLoot));
@@ -44,9 +44,9 @@ namespace Tests
             });
         }
 
-        internal static string Old(string constant)
+        internal static string Constant(string name)
         {
-            return (string)AccessTools.Field(typeof(ProgressionLoot), constant).GetValue(null);
+            return (string)AccessTools.Field(typeof(ProgressionLoot), name).GetValue(null);
         }
 
         internal static string Capture(Action action)
